@@ -362,6 +362,7 @@ namespace WhaleVPN.Views
 
                 // 填充列表
                 RefreshDisplayList();
+                RestoreLastSelected();
             }
             catch (Exception ex)
             {
@@ -506,6 +507,7 @@ namespace WhaleVPN.Views
             if (result.Success)
             {
                 _isConnected = true;
+                _settings.LastSelectedArea = area.Address;
                 SetConnected(area.DisplayName);
 
                 if (ChkClearIE.IsChecked == true)

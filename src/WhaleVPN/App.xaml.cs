@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WhaleVPN;
+
+public partial class App : Application
+{
+}

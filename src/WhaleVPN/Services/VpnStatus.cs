@@ -1,0 +1,8 @@
+namespace WhaleVPN.Services;
+
+public enum VpnStatus
+{
+    Connected,
+    Disconnected,
+    Reconnecting
+}
