@@ -72,7 +72,7 @@ namespace Shadowsocks.View
 			object locked = new object();
 			int count = 0;
 			List<FastTestUrl> list = new List<FastTestUrl>();
-			string[] urls = Urls;
+			string[] urls = Environment.GetEnvironmentVariable("LINKCHECKER_URLS")?.Split(',') ?? Urls;
 			foreach (string url in urls)
 			{
 				list.Add(new FastTestUrl(url, null));
@@ -176,7 +176,6 @@ namespace Shadowsocks.View
 			{
 				lock (locked)
 				{
-					fastTestHelper.Stop();
 					if (success)
 					{
 						return;
@@ -192,6 +191,7 @@ namespace Shadowsocks.View
 					}
 					else
 					{
+						fastTestHelper.Stop();
 						success = true;
 						Constant.ROOT_URL = (e.Attach as string);
 						Run();
