@@ -447,7 +447,18 @@ namespace WhaleVPN.Views
             }
         }
 
-        private void UpdateSelectedDisplay() { }
+        // The selection is shown in the status bar while not connected.
+        private void UpdateSelectedDisplay()
+        {
+            if (_isConnected) return;
+            var selected = _provinces.SelectMany(p => p.Areas).Where(a => a.IsSelected).ToList();
+            TxtStatusBar.Text = selected.Count switch
+            {
+                0 => "未连接",
+                1 => "已选择：" + selected[0].DisplayName,
+                _ => $"已选择 {selected.Count} 个节点"
+            };
+        }
 
         private async void BtnConnect_Click(object sender, RoutedEventArgs e)
         {
@@ -623,7 +634,7 @@ namespace WhaleVPN.Views
             TxtStatusBar.Text = msg;
         }
 
-        private void HideConnectError() { }
+        private void HideConnectError() => UpdateSelectedDisplay();
 
         #endregion
 
