@@ -2,6 +2,7 @@ using Shadowsocks.Controller;
 using Shadowsocks.Model;
 using Shadowsocks.View;
 using System;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -38,8 +39,20 @@ namespace Shadowsocks.Tests
 			{
 				lines = Lines(new[] { LoopbackServer.DeadUrl(), server.Url + "/main" }, new[] { server.Url + "/backup" });
 
-				Assert.True(RunCheck(LoopbackServer.DeadUrl() + "/lines," + server.Url + "/lines"));
+				TextWriter console = Console.Out;
+				StringWriter output = new StringWriter();
+				Console.SetOut(output);
+				try
+				{
+					Assert.True(RunCheck(LoopbackServer.DeadUrl() + "/lines," + server.Url + "/lines"));
+				}
+				finally
+				{
+					Console.SetOut(console);
+				}
 				Assert.Equal(server.Url + "/main", Constant.ROOT_URL);
+				// The check window closing itself must leave the started controller running.
+				Assert.DoesNotContain("stopped", output.ToString());
 			}
 		}
 

@@ -121,6 +121,11 @@ namespace Shadowsocks.View
 			bool success = false;
 			object locked = new object();
 			int count = 0;
+			if (info.hostMain == null || info.hostMain.Count == 0)
+			{
+				loadHostBackup(info);
+				return;
+			}
 			List<FastTestUrl> list = new List<FastTestUrl>();
 			foreach (string host in info.hostMain)
 			{
@@ -207,6 +212,7 @@ namespace Shadowsocks.View
 			{
 				new MenuViewController(_controller);
 				_controller.Start();
+				FormClosed -= LinkChecker_FormClosed;
 			}, true);
 			CloseSelf(false);
 		}

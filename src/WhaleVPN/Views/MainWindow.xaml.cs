@@ -181,7 +181,8 @@ namespace WhaleVPN.Views
 
                 // Any failure to fetch or decode the banner is swallowed and leaves the banner
                 // hidden.
-                var data = await new HttpClient().GetByteArrayAsync(adv.ImgUrl);
+                using var http = new HttpClient();
+                var data = await http.GetByteArrayAsync(adv.ImgUrl);
 
                 using var stream = new MemoryStream(data);
                 var bitmap = new BitmapImage();
@@ -394,6 +395,7 @@ namespace WhaleVPN.Views
                 CmbProvince.Items.Add(pg.ProvinceName);
 
             CmbProvince.SelectedIndex = 0;
+            _filterProvince = "省份选择";
             CmbProvince.SelectionChanged += CmbProvince_SelectionChanged;
         }
 
@@ -417,11 +419,15 @@ namespace WhaleVPN.Views
                              || x.ProvinceName.Contains(_filterSearch, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
 
+            // The list's handler is detached while the rows are rebuilt, so that clearing them does
+            // not untick the selected node in single mode.
+            AreaListView.SelectionChanged -= AreaListView_SelectionChanged;
             _displayAreas.Clear();
             // Index counts from 1 within the filtered list, so row numbers change whenever the
             // filter or search changes.
             for (var i = 0; i < filtered.Count; i++)
                 _displayAreas.Add(new AreaListItem { Index = i + 1, Item = filtered[i].Area, IsMixed = isMixed });
+            AreaListView.SelectionChanged += AreaListView_SelectionChanged;
 
             UpdateSelectAllHeader();
         }
@@ -804,9 +810,13 @@ namespace WhaleVPN.Views
                 freshSettings.LoginType     = _loginType;
                 _settingsSvc.Save(freshSettings);
 
-                // The disconnect is not awaited, so the window can close before it finishes.
+                // The disconnect is not awaited, so the window can close before it finishes; the
+                // flag is cleared so that Closing does not start a second disconnect.
                 if (_isConnected)
+                {
                     _ = _vpn.DisconnectAsync();
+                    _isConnected = false;
+                }
 
                 PortalWindow?.Close();
                 _notifyIcon.Visible = false;

@@ -53,7 +53,13 @@ public partial class PortalWindow : Window
         Web.CoreWebView2.Settings.AreDevToolsEnabled = false;
         Web.CoreWebView2.Settings.IsStatusBarEnabled = false;
         Web.CoreWebView2.NavigationCompleted += (_, _) => NativeLoading.Visibility = Visibility.Collapsed;
-        Web.CoreWebView2.WebMessageReceived += (_, args) => HandleWebMessage(args.WebMessageAsJson);
+        // Only the pages that the client itself loads (NavigateToString, so about:blank) or the
+        // portal's own site may send messages; an outside site that a link opens may not.
+        Web.CoreWebView2.WebMessageReceived += (_, args) =>
+        {
+            if (args.Source.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase) || NormalizePortalUrl(args.Source) != null)
+                HandleWebMessage(args.WebMessageAsJson);
+        };
         Web.CoreWebView2.NavigationStarting += async (_, args) =>
         {
             string? normalized = NormalizePortalUrl(args.Uri);
