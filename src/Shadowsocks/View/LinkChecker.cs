@@ -12,7 +12,7 @@ namespace Shadowsocks.View
 {
 	public class LinkChecker : Form
 	{
-		private string[] Urls = new string[6]
+		private string[] Urls = new string[]
 		{
 			"http://203.0.113.10:8021/imgs/fill_2021_w.jpg",
 			"http://203.0.113.11:8080/resource/banner_2021_w.jpg",
@@ -77,10 +77,10 @@ namespace Shadowsocks.View
 			{
 				list.Add(new FastTestUrl(url, null));
 			}
-			IPHost iPHost = IPHost.Load();
-			if (iPHost != null && iPHost.links != null)
+			IPHost ipHost = IPHost.Load();
+			if (ipHost != null && ipHost.links != null)
 			{
-				foreach (KeyValuePair<string, string> link in iPHost.links)
+				foreach (KeyValuePair<string, string> link in ipHost.links)
 				{
 					list.Add(new FastTestUrl(link.Value, null));
 				}
@@ -97,8 +97,7 @@ namespace Shadowsocks.View
 					string text = Utils.decrypt(e.Content);
 					if (!e.Success || string.IsNullOrEmpty(text))
 					{
-						int next = count + 1;
-						count = next;
+						count++;
 						if (count >= list.Count)
 						{
 							ShowError(0);
@@ -142,8 +141,7 @@ namespace Shadowsocks.View
 					}
 					if (!e.Success || !"ok".Equals(e.Content))
 					{
-						int next = count + 1;
-						count = next;
+						count++;
 						if (count >= list.Count)
 						{
 							loadHostBackup(info);
@@ -153,7 +151,7 @@ namespace Shadowsocks.View
 					{
 						fastTestHelper.Stop();
 						success = true;
-						Constant.ROOT_URL = (e.Attach as string);
+						Constant.ROOT_URL = e.Attach as string;
 						Run();
 					}
 				}
@@ -172,9 +170,9 @@ namespace Shadowsocks.View
 				return;
 			}
 			List<FastTestUrl> list = new List<FastTestUrl>();
-			foreach (string part in info.hostBackup)
+			foreach (string host in info.hostBackup)
 			{
-				list.Add(new FastTestUrl(part + "/log/report", part));
+				list.Add(new FastTestUrl(host + "/log/report", host));
 			}
 			FastTestHelper fastTestHelper = new FastTestHelper(list);
 			fastTestHelper.FastTestCompleted += delegate(object o, FastTestArgs e)
@@ -187,8 +185,7 @@ namespace Shadowsocks.View
 					}
 					if (!e.Success || !"ok".Equals(e.Content))
 					{
-						int next = count + 1;
-						count = next;
+						count++;
 						if (count >= list.Count)
 						{
 							ShowError(2);
@@ -198,7 +195,7 @@ namespace Shadowsocks.View
 					{
 						fastTestHelper.Stop();
 						success = true;
-						Constant.ROOT_URL = (e.Attach as string);
+						Constant.ROOT_URL = e.Attach as string;
 						Run();
 					}
 				}
