@@ -213,7 +213,7 @@ namespace WhaleVPN.Views
                 Process.Start(new ProcessStartInfo { FileName = _bannerClickUrl, UseShellExecute = true });
         }
 
-        private async void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private async void MainWindow_Closing(object sender, CancelEventArgs e)
         {
             // Settings are saved on both passes through Closing.
             SaveSettings();
@@ -532,7 +532,7 @@ namespace WhaleVPN.Views
                 if (ChkMinimize.IsChecked == true)
                     WindowState = WindowState.Minimized;
 
-                TxtStatusBar.Text = $"正在获取参考归属地...";
+                TxtStatusBar.Text = "正在获取参考归属地...";
                 // The IP lookup runs without being awaited so the button is usable at once; its
                 // result is marshalled back to the UI thread.
                 _ = Task.Run(async () =>
@@ -619,7 +619,7 @@ namespace WhaleVPN.Views
             BtnConnect.Background = new SolidColorBrush(Color.FromRgb(16, 185, 129));
 
             StatusBarDot.Fill    = new SolidColorBrush(Color.FromRgb(16, 185, 129));
-            TxtStatusBar.Text    = $"已连接";
+            TxtStatusBar.Text    = "已连接";
 
             foreach (var proc in _killProcesses)
                 VpnService.KillProcess(proc);
@@ -712,7 +712,7 @@ namespace WhaleVPN.Views
             bool selectAll = ChkSelectAllAreas.IsChecked == true;
             foreach (var item in _displayAreas)
                 item.Item.IsSelected = selectAll;
-            ((ICollectionView)AreaListView.Items).Refresh();
+            AreaListView.Items.Refresh();
             UpdateSelectedDisplay();
         }
 
@@ -885,8 +885,8 @@ namespace WhaleVPN.Views
             /// A ping of zero or less is shown as "-".
             /// </summary>
             public string PingDisplay => Item.Area.Ping > 0 ? $"{Item.Area.Ping}ms" : "-";
-            public System.Windows.Visibility CheckVisible => IsMixed ? Visibility.Visible   : Visibility.Collapsed;
-            public System.Windows.Visibility IndexVisible => IsMixed ? Visibility.Collapsed : Visibility.Visible;
+            public Visibility CheckVisible => IsMixed ? Visibility.Visible   : Visibility.Collapsed;
+            public Visibility IndexVisible => IsMixed ? Visibility.Collapsed : Visibility.Visible;
             public AreaItem Item { get; set; } = new();
         }
     }

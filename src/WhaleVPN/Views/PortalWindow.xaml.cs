@@ -89,7 +89,7 @@ public partial class PortalWindow : Window
         catch (Exception ex)
         {
             string error = System.Net.WebUtility.HtmlEncode(ex.Message);
-            Web.CoreWebView2.NavigateToString($@"<!doctype html><html><head><meta charset='utf-8'><style>body{{font-family:Microsoft YaHei;background:#eff6ff;color:#1e293b;padding:32px}}.box{{background:#fff;border-radius:16px;padding:24px;box-shadow:0 10px 30px rgba(37,99,235,.12)}}h2{{color:#1e40af}}</style></head><body><div class='box'><h2>内嵌页面加载失败</h2><p>{error}</p><p>{System.Net.WebUtility.HtmlEncode(url)}</p><p>请确认网站 {System.Net.WebUtility.HtmlEncode("http://whale.vendor.example")} 正在运行。</p></div></body></html>");
+            Web.CoreWebView2.NavigateToString($@"<!doctype html><html><head><meta charset='utf-8'><style>body{{font-family:Microsoft YaHei;background:#eff6ff;color:#1e293b;padding:32px}}.box{{background:#fff;border-radius:16px;padding:24px;box-shadow:0 10px 30px rgba(37,99,235,.12)}}h2{{color:#1e40af}}</style></head><body><div class='box'><h2>内嵌页面加载失败</h2><p>{error}</p><p>{System.Net.WebUtility.HtmlEncode(url)}</p><p>请确认网站 http://whale.vendor.example 正在运行。</p></div></body></html>");
         }
     }
 
@@ -104,9 +104,8 @@ public partial class PortalWindow : Window
         // 官网内嵌域名优先放行
         if (uri.StartsWith(AppConfig.PcClientBaseUrl, StringComparison.OrdinalIgnoreCase))
             return uri;
-        if (uri.StartsWith("http://whale.vendor.example".TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+        if (uri.StartsWith("http://whale.vendor.example/", StringComparison.OrdinalIgnoreCase))
             return uri;
-        if (uri.StartsWith("about:blank#", StringComparison.OrdinalIgnoreCase)) return null;
         if (uri.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase)) return null;
         if (Uri.TryCreate(uri, UriKind.RelativeOrAbsolute, out var parsed) && !parsed.IsAbsoluteUri)
             return new Uri(new Uri(AppConfig.PcClientBaseUrl.TrimEnd('/') + "/"), uri).ToString();
